@@ -66,21 +66,24 @@ namespace SQ_420
 			Close();
 		}
 
-		private void Start_Click(Object sender, RoutedEventArgs e)
+		/// <summary>
+		/// Reads a time given in the unit and converts it to seconds; shows the error and returns
+		/// false when it is not a number, has no unit or is under 1 second. The field logging
+		/// window reads its intervals with the same rules.
+		/// </summary>
+		internal static Boolean TryReadSeconds(String text, MultiplierDisplay multiplier, out Single timest)
 		{
-			Single timest;
 			// The null provider means the current culture, so the decimal separator follows the
 			// user's locale.
-			if(!Single.TryParse(this.TimeBox.Text, NumberStyles.Float, null, out timest))
+			if(!Single.TryParse(text, NumberStyles.Float, null, out timest))
 			{
 				MessageBox.Show("Invalid time input!", "ERROR", MessageBoxButton.OK, MessageBoxImage.Error);
-				return;
+				return false;
 			}
-			var multiplier = this.UnitBox.SelectedItem as MultiplierDisplay;
 			if (multiplier == null)
 			{
 				MessageBox.Show("You must select a time interval unit!", "ERROR", MessageBoxButton.OK, MessageBoxImage.Error);
-				return;
+				return false;
 			}
 			// The interval is converted to seconds before the 1-second minimum is checked; 0.5
 			// with a multiplier of 60 gives 30 s.
@@ -89,8 +92,17 @@ namespace SQ_420
 			if (timest < 1)
 			{
 				MessageBox.Show("Minimum data logging time is 1 second", "ERROR", MessageBoxButton.OK, MessageBoxImage.Error);
-				return;
+				return false;
 			}
+			return true;
+		}
+
+		private void Start_Click(Object sender, RoutedEventArgs e)
+		{
+			Single timest;
+			var multiplier = this.UnitBox.SelectedItem as MultiplierDisplay;
+			if (!TryReadSeconds(this.TimeBox.Text, multiplier, out timest))
+				return;
 			// The path is checked again because the box may hold a path restored from an earlier
 			// run.
 			if (String.IsNullOrEmpty(CsvBox.Text) || !Backend.CheckCanWriteLog(CsvBox.Text))
