@@ -117,7 +117,6 @@ namespace SQ_420
 		private void Abort_Click(Object sender, RoutedEventArgs e)
 		{
 			// The rows written so far stay in the file.
-			Backend.AbortGetLoggingEntries();
 			EndDownload();
 		}
 
@@ -134,10 +133,7 @@ namespace SQ_420
 		private void FieldLoggingManagement_OnClosing(Object sender, CancelEventArgs e)
 		{
 			if (this._downloadPath != null)
-			{
-				Backend.AbortGetLoggingEntries();
 				EndDownload();
-			}
 			Backend.CommandCallBack -= this.BackendOnCommandCallBack;
 		}
 
@@ -222,7 +218,6 @@ namespace SQ_420
 			var index = entryReply.InULong;
 			if (!entryReply.DidRun)
 			{
-				Backend.AbortGetLoggingEntries();
 				EndDownload(String.Format("Unable to read entry {0} of {1}", index + 1, this._downloadCount));
 				return;
 			}
@@ -236,7 +231,6 @@ namespace SQ_420
 			}
 			catch (Exception)
 			{
-				Backend.AbortGetLoggingEntries();
 				EndDownload(String.Format("Unable to write to {0}", this._downloadPath));
 				return;
 			}
@@ -257,8 +251,13 @@ namespace SQ_420
 			this.AbortBtn.IsEnabled = downloading;
 		}
 
+		/// <summary>
+		/// Drops the entry requests still queued, if any; the next count request, which starts
+		/// every download, clears that again.
+		/// </summary>
 		private void EndDownload(String error = null)
 		{
+			Backend.AbortGetLoggingEntries();
 			this._downloadPath = null;
 			if (this._progress != null)
 			{
