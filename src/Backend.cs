@@ -226,11 +226,9 @@ namespace SQ_420 {
 						return;
 					}
 					if (Samples.Count <= 0) return;
-					// Averages all samples collected since the last tick, so each CSV row covers
-					// one logging interval.
+					// Averages all samples collected since the last row written, so each CSV row
+					// covers one logging interval unless an earlier write failed.
 					var ds = new DataSample(GetUmol(Samples.Sum() / Samples.Count), GetLightSource().ToString());
-					// ReSharper disable once PossibleNullReferenceException
-					Samples.Clear();
 					if (string.IsNullOrEmpty(_logName)) return;
 					try {
 						using (var fw = new StreamWriter(_logName, true)) {
@@ -238,8 +236,11 @@ namespace SQ_420 {
 							fw.Flush();
 						}
 					} catch (Exception) {
-						// ignored
+						// Not written: the samples are kept for the next tick and no entry is reported.
+						return;
 					}
+					// ReSharper disable once PossibleNullReferenceException
+					Samples.Clear();
 					LogEntrySaved?.Invoke(null, ds);
 				} finally {
 					Monitor.Exit(LoggingThreadLock);

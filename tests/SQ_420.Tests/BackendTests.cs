@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using Xunit;
 
 namespace SQ_420.Tests {
@@ -43,6 +47,35 @@ namespace SQ_420.Tests {
 				Backend.StopLogging(false);
 			}
 			Assert.Equal(new[] { "Date, Timestamp, Light Type, µmoles" }, File.ReadAllLines(path));
+		}
+
+		[Fact]
+		public void ATickThatCannotWriteKeepsItsSamplesForTheNextRow() {
+			// The worker's readings, which need the sensor, are put in directly.
+			var samples = (List<float>)typeof(Backend).GetField("Samples", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			var folder = Path.Combine(_folder, "removable");
+			var path = Path.Combine(folder, "log.csv");
+			Directory.CreateDirectory(folder);
+			var saved = new BlockingCollection<DataSample>();
+			EventHandler<DataSample> onSaved = (sender, sample) => saved.Add(sample);
+			Backend.LogEntrySaved += onSaved;
+			try {
+				Assert.True(Backend.StartLogging(path, 1));
+				Directory.Delete(folder, true);
+				samples.Add(100);
+				Thread.Sleep(1500);
+				Assert.Empty(saved);
+				Assert.Single(samples);
+
+				Directory.CreateDirectory(folder);
+				Assert.True(saved.TryTake(out _, 3000));
+				Assert.Single(File.ReadAllLines(path));
+				Assert.Empty(samples);
+			} finally {
+				Backend.StopLogging(false);
+				Backend.LogEntrySaved -= onSaved;
+				samples.Clear();
+			}
 		}
 
 		[Fact]
