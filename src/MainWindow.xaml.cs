@@ -369,7 +369,7 @@ namespace SQ_420
             {
                 // Order matters: _startingLog is set before the backend starts so the state change
                 // it raises is not taken as a toggle, and the UI is switched to logging state
-                // before Backend.StartLogging; on failure DisableLogging undoes it.
+                // before Backend.StartLogging; on any failure DisableLogging undoes it.
                 _dataValues.Clear();
                 _startingLog = true;
                 _lastInterval = interval;
@@ -386,6 +386,7 @@ namespace SQ_420
                 if( !Backend.StartLogging( logPath, interval ) )
                 {
                     DisableLogging();
+                    MessageBox.Show(string.Format("Unable to open {0} to save logged data", logPath), "ERROR", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
 
@@ -393,6 +394,7 @@ namespace SQ_420
             }
             catch (Exception ex)
             {
+                DisableLogging();
             }
         }
 
