@@ -14,7 +14,7 @@ namespace SQ_420
 {
 	public partial class Calibration
 	{
-		private const string FloatRegex = "^[0-9,.]+$";
+		private const string FloatRegex = "^[-0-9,.]+$";
 		private const string FactoryTrigger = "FACTORY";
 		private const string BslTrigger = "BSL_MODE";
 
