@@ -9,10 +9,9 @@ namespace SQ_420
 	public partial class DataLoggerPrompt
 	{
 		/// <summary>
-		/// Unlike the calibration dialog, commas are refused here because the time is parsed with
-		/// the current culture.
+		/// Both decimal separators may be typed, since the time is parsed with the current culture.
 		/// </summary>
-		private const String FloatRegex = "^[0-9.]+$";
+		private const String FloatRegex = "^[0-9,.]+$";
 
 		private readonly MainWindow _main;
 		public DataLoggerPrompt(MainWindow main, String lastLogPath)
