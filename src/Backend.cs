@@ -183,14 +183,16 @@ namespace SQ_420 {
 			multiplier = 2.5f;
 			offset = 10;
 
-			if (Samples.Count <= 0) {
-				Commands.Add(new CommandObj(CommandObj.Commands.GetVolt) { ShouldSendEvent = true });
-				return false;
+			lock (LoggingThreadLock) {
+				if (Samples.Count <= 0) {
+					Commands.Add(new CommandObj(CommandObj.Commands.GetVolt) { ShouldSendEvent = true });
+					return false;
+				}
+				// Uses the newest sample, since the worker inserts at index 0. A sample equal to the
+				// dark read divides by zero and yields infinity, which VerifyCalibration then rejects.
+				multiplier = referenceValue / (Samples[0] - _darkRead);
+				offset = _darkRead;
 			}
-			// Uses the newest sample, since the worker inserts at index 0. A sample equal to the
-			// dark read divides by zero and yields infinity, which VerifyCalibration then rejects.
-			multiplier = referenceValue / (Samples[0] - _darkRead);
-			offset = _darkRead;
 			return true;
 		}
 
@@ -250,8 +252,8 @@ namespace SQ_420 {
 
 		/// <summary>
 		/// Opening a newly found device queues calibration and firmware reads through the
-		/// dispatcher. If the device path disappears, the handle is dropped so the next call
-		/// reopens it.
+		/// dispatcher. If the device path disappears, its stream is closed and the handle dropped
+		/// so the next call reopens it.
 		/// </summary>
 		private static bool CheckDeviceStatus() {
 			if (_device == null) {
@@ -266,6 +268,7 @@ namespace SQ_420 {
 			} else {
 				if (HidLoader.GetDevices(VendorId, ProductId).Any(dev => dev.DevicePath == _device.DevicePath))
 					return true;
+				_hidStream?.Dispose();
 				_device = null;
 			}
 			return _device != null;
@@ -442,13 +445,13 @@ namespace SQ_420 {
 			if (!SendAndReceiveCommand(cmd.Command, out var buf, out _))
 				return false;
 
-			// Any 0xFF byte is treated as unprogrammed storage, and the defaults 2.5 and 10 are
-			// used instead.
-			if (Equals(buf[3], (byte)0xFF) || Equals(buf[4], (byte)0xFF) || Equals(buf[5], (byte)0xFF) || Equals(buf[6], (byte)0xFF))
+			// A value whose four bytes are all 0xFF is unprogrammed storage, and the defaults 2.5
+			// and 10 are used instead.
+			if (Equals(buf[3], (byte)0xFF) && Equals(buf[4], (byte)0xFF) && Equals(buf[5], (byte)0xFF) && Equals(buf[6], (byte)0xFF))
 				cmd.AddParameter(2.5f, false);
 			else
 				cmd.AddParameter(BitConverter.ToSingle(buf, 3), false);
-			if (Equals(buf[7], (byte)0xFF) || Equals(buf[8], (byte)0xFF) || Equals(buf[9], (byte)0xFF) || Equals(buf[10], (byte)0xFF))
+			if (Equals(buf[7], (byte)0xFF) && Equals(buf[8], (byte)0xFF) && Equals(buf[9], (byte)0xFF) && Equals(buf[10], (byte)0xFF))
 				cmd.AddParameter(10f, false);
 			else
 				cmd.AddParameter(BitConverter.ToSingle(buf, 7), false);
