@@ -216,8 +216,7 @@ namespace SQ_420 {
 		/// </summary>
 		private static void LogTimerCallback(object state) {
 			new Thread(() => {
-				try {
-					Monitor.Enter(LoggingThreadLock);
+				lock (LoggingThreadLock) {
 					// After logging stops, keep only the newest sample so Recalibrate still has a
 					// value.
 					if (!_loggingEnabled) {
@@ -241,11 +240,8 @@ namespace SQ_420 {
 						// Not written: the samples are kept for the next tick and no entry is reported.
 						return;
 					}
-					// ReSharper disable once PossibleNullReferenceException
 					Samples.Clear();
 					LogEntrySaved?.Invoke(null, ds);
-				} finally {
-					Monitor.Exit(LoggingThreadLock);
 				}
 			}).Start();
 		}
@@ -555,8 +551,7 @@ namespace SQ_420 {
 								continue;
 						}
 						if (command.Command == CommandObj.Commands.GetVolt) {
-							try {
-								Monitor.Enter(LoggingThreadLock);
+							lock (LoggingThreadLock) {
 								if (command.DidRun) {
 									if (!_loggingEnabled)
 										Samples.Clear();
@@ -571,8 +566,6 @@ namespace SQ_420 {
 										command.AddParameter(true, false);
 									}
 								}
-							} finally {
-								Monitor.Exit(LoggingThreadLock);
 							}
 						} else if (command.Command == CommandObj.Commands.GetCalibration && !command.DidRun) {
 							Commands.Add(new CommandObj(CommandObj.Commands.GetCalibration));
@@ -587,20 +580,16 @@ namespace SQ_420 {
 					// ignore
 				}
 
-				try {
-					if (command == null) continue;
-					if (!command.ShouldSendEvent)
-						continue;
-					// ReSharper disable once AccessToModifiedClosure
-					CommandObj dispatchcmd = command;
-					// Callbacks run on the UI thread, and Invoke blocks the worker until the
-					// handler returns.
-					Application.Current.Dispatcher.Invoke(new System.Windows.Forms.MethodInvoker(() => {
-						CommandCallBack?.Invoke(null, dispatchcmd);
-					}));
-				} catch (Exception) {
-					throw;
-				}
+				if (command == null) continue;
+				if (!command.ShouldSendEvent)
+					continue;
+				// ReSharper disable once AccessToModifiedClosure
+				CommandObj dispatchcmd = command;
+				// Callbacks run on the UI thread, and Invoke blocks the worker until the
+				// handler returns.
+				Application.Current.Dispatcher.Invoke(new System.Windows.Forms.MethodInvoker(() => {
+					CommandCallBack?.Invoke(null, dispatchcmd);
+				}));
 			}
 		}
 	}
