@@ -29,9 +29,9 @@ namespace SQ_420 {
 
 		private static readonly MultiplierDisplay[] TimeIntervals = new MultiplierDisplay[] {
 			new MultiplierDisplay("Second(s)", 1),
-            new MultiplierDisplay("Minute(s)", 1f * 60f),
-            new MultiplierDisplay("Hour(s)", 1f * 60f * 60),
-            new MultiplierDisplay("Day(s)", 1f * 60f * 60f * 24f)
+            new MultiplierDisplay("Minute(s)", 60f),
+            new MultiplierDisplay("Hour(s)", 60f * 60f),
+            new MultiplierDisplay("Day(s)", 60f * 60f * 24f)
         };
 
 		public static byte FirmwareVersion { get; private set; }
@@ -94,7 +94,7 @@ namespace SQ_420 {
 			volt *= _multiplier;
 
 			// A zero light-source factor is skipped rather than zeroing every reading.
-			if (m > 0 || m < 0) {
+			if (m != 0) {
 				volt *= m;
 			}
 			return volt < 0 ? 0 : volt;
@@ -255,7 +255,7 @@ namespace SQ_420 {
 			if (_device == null) {
 				_device = HidLoader.GetDeviceOrDefault(VendorId, ProductId);
 				if (_device == null)
-					return _device != null;
+					return false;
 				_hidStream = _device.Open();
 				Application.Current.Dispatcher.Invoke(new Action(() => {
 					Commands.Add(new CommandObj(CommandObj.Commands.GetCalibration));
@@ -443,11 +443,11 @@ namespace SQ_420 {
 
 			// A value whose four bytes are all 0xFF is unprogrammed storage, and the defaults 2.5
 			// and 10 are used instead.
-			if (Equals(buf[3], (byte)0xFF) && Equals(buf[4], (byte)0xFF) && Equals(buf[5], (byte)0xFF) && Equals(buf[6], (byte)0xFF))
+			if (buf[3] == 0xFF && buf[4] == 0xFF && buf[5] == 0xFF && buf[6] == 0xFF)
 				cmd.AddParameter(2.5f, false);
 			else
 				cmd.AddParameter(BitConverter.ToSingle(buf, 3), false);
-			if (Equals(buf[7], (byte)0xFF) && Equals(buf[8], (byte)0xFF) && Equals(buf[9], (byte)0xFF) && Equals(buf[10], (byte)0xFF))
+			if (buf[7] == 0xFF && buf[8] == 0xFF && buf[9] == 0xFF && buf[10] == 0xFF)
 				cmd.AddParameter(10f, false);
 			else
 				cmd.AddParameter(BitConverter.ToSingle(buf, 7), false);
