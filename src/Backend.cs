@@ -202,7 +202,7 @@ namespace SQ_420 {
 
 		public static void ScheduleGetFieldLoggingCount() => Commands.Add(new CommandObj(CommandObj.Commands.GetDataLoggingCount) { ShouldSendEvent = true });
 
-		public static void ScheduleGetFieldLoggingEntry(uint index) => Commands.Add(new CommandObj(CommandObj.Commands.GetDataLoggingEntry) { ShouldSendEvent = true, InULong = index });
+		public static void ScheduleGetFieldLoggingEntry(uint index) => Commands.Add(new CommandObj(CommandObj.Commands.GetDataLoggingEntry) { ShouldSendEvent = true, InUInt = index });
 
 		public static void AbortGetLoggingEntries() => _shouldClearGetLoggingEntry = true;
 
@@ -531,13 +531,13 @@ namespace SQ_420 {
 								_shouldClearGetLoggingEntry = false;
 								if (SendAndReceiveCommand(command.Command, out var count, out _)) {
 									command.DidRun = true;
-									command.OutULong = BitConverter.ToUInt32(count, 3);
+									command.OutUInt = BitConverter.ToUInt32(count, 3);
 								} else {
 									command.DidRun = false;
 								}
 								break;
 							case CommandObj.Commands.GetDataLoggingEntry:
-								command.DidRun = SendAndReceiveFloat(command.Command, command.InULong, out var entry);
+								command.DidRun = SendAndReceiveFloat(command.Command, command.InUInt, out var entry);
 								command.AddParameter(entry, false);
 								break;
 							case CommandObj.Commands.EraseDataLoggingData:

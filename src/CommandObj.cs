@@ -47,8 +47,8 @@ namespace SQ_420 {
 		/// </summary>
 		public float[] OutFloats => _outParams.OfType<float>().ToArray();
 		public float[] InFloats => _inParams.OfType<float>().ToArray();
-		public uint InULong { get; set; }
-		public uint OutULong { get; set; }
+		public uint InUInt { get; set; }
+		public uint OutUInt { get; set; }
 		public void AddParameter(object param, bool input = true) {
 			if (input) _inParams.Add(param);
 			else _outParams.Add(param);

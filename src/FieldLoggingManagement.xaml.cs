@@ -160,7 +160,7 @@ namespace SQ_420
 					MessageBox.Show("Field logging settings saved", "Field Logging", MessageBoxButton.OK, MessageBoxImage.Information);
 					return;
 				case CommandObj.Commands.GetDataLoggingCount:
-					this.CountText.Text = cmd.DidRun ? cmd.OutULong.ToString() : "N/A";
+					this.CountText.Text = cmd.DidRun ? cmd.OutUInt.ToString() : "N/A";
 					if (this._downloadPath != null && this._progress == null)
 						StartDownload(cmd);
 					return;
@@ -200,7 +200,7 @@ namespace SQ_420
 				EndDownload(String.Format("Unable to open {0} to save logged data", this._downloadPath));
 				return;
 			}
-			this._downloadCount = countReply.OutULong;
+			this._downloadCount = countReply.OutUInt;
 			if (this._downloadCount == 0)
 			{
 				EndDownload();
@@ -215,7 +215,7 @@ namespace SQ_420
 
 		private void SaveEntry(CommandObj entryReply)
 		{
-			var index = entryReply.InULong;
+			var index = entryReply.InUInt;
 			if (!entryReply.DidRun)
 			{
 				EndDownload(String.Format("Unable to read entry {0} of {1}", index + 1, this._downloadCount));
