@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.IO;
-using System.IO.Ports;
 using System.Linq;
 using System.Threading;
 using System.Windows;
@@ -9,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Microsoft.Win32;
 
 namespace SQ_420
 {
@@ -83,17 +81,19 @@ namespace SQ_420
 
             // Checks the menu item matching the current light source; only the first match is
             // checked.
-            foreach (var lsm in from lsm in LightSourceMenu.Items.Cast<MenuItem>().Select(lsm => new {lsm, ls = lsm.Header as MultiplierDisplay})
-                where lsm.ls != null && lsm.ls == Backend.GetLightSource()
-                select lsm.lsm)
+            foreach (var lsm in from lsm in LightSourceMenu.Items.Cast<MenuItem>()
+                let ls = lsm.Header as MultiplierDisplay
+                where ls != null && ls == Backend.GetLightSource()
+                select lsm)
             {
                 lsm.IsChecked = true;
                 break;
             }
 
-            foreach (var lsm in from lsm in MiniMain.LightSourceMenu.Items.Cast<MenuItem>().Select(lsm => new { lsm, ls = lsm.Header as MultiplierDisplay })
-                                where lsm.ls != null && lsm.ls == Backend.GetLightSource()
-                                select lsm.lsm)
+            foreach (var lsm in from lsm in MiniMain.LightSourceMenu.Items.Cast<MenuItem>()
+                                let ls = lsm.Header as MultiplierDisplay
+                                where ls != null && ls == Backend.GetLightSource()
+                                select lsm)
             {
                 lsm.IsChecked = true;
                 break;
@@ -163,18 +163,18 @@ namespace SQ_420
             Backend.SetLightSource((MultiplierDisplay) li.Header);
 
             foreach (var lsm in from lsm in LightSourceMenu.Items.Cast<MenuItem>()
-                    .Select(lsm => new {lsm, ls = lsm.Header as MultiplierDisplay})
-                    .Where(lsm => lsm.ls != null && lsm.ls == Backend.GetLightSource())
-                select lsm.lsm)
+                    let ls = lsm.Header as MultiplierDisplay
+                    where ls != null && ls == Backend.GetLightSource()
+                select lsm)
             {
                 lsm.IsChecked = true;
                 break;
             }
 
             foreach (var lsm in from lsm in MiniMain.LightSourceMenu.Items.Cast<MenuItem>()
-                    .Select(lsm => new { lsm, ls = lsm.Header as MultiplierDisplay })
-                    .Where(lsm => lsm.ls != null && lsm.ls == Backend.GetLightSource())
-                                select lsm.lsm)
+                    let ls = lsm.Header as MultiplierDisplay
+                    where ls != null && ls == Backend.GetLightSource()
+                                select lsm)
             {
                 lsm.IsChecked = true;
                 break;
@@ -353,7 +353,7 @@ namespace SQ_420
 
                 Backend.StopLogging(false);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -392,7 +392,7 @@ namespace SQ_420
 
                 StartStopBtn.IsEnabled = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 DisableLogging();
             }
