@@ -536,7 +536,7 @@ namespace SQ_420
             Backend.StopWork();
         }
 
-        internal void Image_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
+        internal void Settings_MouseUp(object sender, System.Windows.Input.MouseEventArgs e)
         {
             var img = sender as System.Windows.Controls.Image;
             if (img == null || img.ContextMenu == null || img.ContextMenu.IsOpen)

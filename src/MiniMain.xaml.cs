@@ -41,7 +41,7 @@ namespace SQ_420
 
         private void Settings_MouseUp(object sender, MouseButtonEventArgs e)
         {
-            _main.Image_MouseEnter(sender, e);
+            _main.Settings_MouseUp(sender, e);
         }
 
         private void FullScreenMode_OnClick(object sender, RoutedEventArgs e)
