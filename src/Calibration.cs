@@ -1,14 +1,11 @@
 using System;
 using System.ComponentModel;
 using System.Globalization;
-using System.Reflection;
-using System.Runtime.Remoting.Messaging;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Interop;
 
 namespace SQ_420
 {
@@ -242,7 +239,6 @@ namespace SQ_420
 
 		private void OffsetBox_PreviewTextInput(Object sender, TextCompositionEventArgs e)
 		{
-			// ReSharper disable once InvokeAsExtensionMethod
 			e.Handled = !Regex.IsMatch(e.Text, FloatRegex);
 		}
 
@@ -338,7 +334,6 @@ namespace SQ_420
 			}
 
 			//ok, contents should be a float at this point
-			// ReSharper disable once InvokeAsExtensionMethod
 			if (!Regex.IsMatch(data, FloatRegex))
 				e.CancelCommand();
 		}
@@ -352,7 +347,6 @@ namespace SQ_420
 			}
 
 			var data = (String)e.DataObject.GetData(typeof(String));
-			// ReSharper disable once InvokeAsExtensionMethod
 			if (!Regex.IsMatch(data, FloatRegex))
 				e.CancelCommand();
 		}

@@ -120,7 +120,6 @@ namespace SQ_420
 
 		private void TimeBox_PreviewTextInput(Object sender, TextCompositionEventArgs e)
 		{
-			// ReSharper disable once InvokeAsExtensionMethod
 			e.Handled = !Regex.IsMatch(e.Text, FloatRegex);
 		}
 
@@ -133,7 +132,6 @@ namespace SQ_420
 			}
 		
 			var text = (String)e.DataObject.GetData(typeof(String));
-			// ReSharper disable once InvokeAsExtensionMethod
 			if (!Regex.IsMatch(text, FloatRegex))
 				e.CancelCommand();
 		}

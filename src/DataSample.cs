@@ -2,7 +2,7 @@ using System;
 
 namespace SQ_420 {
 	public class DataSample : EventArgs {
-		private readonly System.DateTime _timeStamp;
+		private readonly DateTime _timeStamp;
 
 		private readonly float _dataValue;
 

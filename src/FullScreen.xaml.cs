@@ -1,17 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
-
-using Brushes = System.Windows.Media.Brushes;
-using ScaleTransform = System.Windows.Media.ScaleTransform;
-using FrameworkElement = System.Windows.FrameworkElement;
-using Point = System.Windows.Point;
-using TranslateTransform = System.Windows.Media.TranslateTransform;
-using MessageBox = System.Windows.MessageBox;
-
-using Color = System.Windows.Media.Color;
-
 
 namespace SQ_420
 {
@@ -76,7 +65,6 @@ namespace SQ_420
             {
                 _shouldGoBack = true;
                 Close();
-                return;
             }
         }
     }
