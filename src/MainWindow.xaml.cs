@@ -315,16 +315,12 @@ namespace SQ_420
 
         private void LightTypeState( bool state )
         {
-            foreach( object a in LightSourceMenu.Items )
+            foreach( MenuItem item in LightSourceMenu.Items )
             {
-                MenuItem item = a as MenuItem;
-
                 item.IsEnabled = state;
             }
-            foreach (object a in MiniMain.LightSourceMenu.Items)
+            foreach (MenuItem item in MiniMain.LightSourceMenu.Items)
             {
-                MenuItem item = a as MenuItem;
-
                 item.IsEnabled = state;
             }
         }
